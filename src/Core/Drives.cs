@@ -2,6 +2,8 @@ using System.IO;
 
 namespace Cinder.Core;
 
+public enum MediaKind { Unknown, HardDisk, Ssd, Flash, Network, Internal }
+
 public sealed class DiskInfo
 {
     public int Number { get; set; }
@@ -51,4 +53,15 @@ public sealed class VolumeInfo
     /// </summary>
     public string Letter => Root.TrimEnd('\\');
     public string Display => Label == "" ? Letter : $"{Letter} ({Label})";
+}
+
+public static class Drives
+{
+    public static List<VolumeInfo> Volumes() => throw new NotImplementedException();
+    public static VolumeInfo? VolumeOf(string root) => throw new NotImplementedException();
+    public static List<DiskInfo> Disks() => throw new NotImplementedException();
+    public static DiskInfo? Disk(int number) => throw new NotImplementedException();
+    public static IEnumerable<int> DisksOf(string root) => throw new NotImplementedException();
+    public static string KindName(MediaKind kind) => throw new NotImplementedException();
+    public static string FileAdvice(VolumeInfo volume) => throw new NotImplementedException();
 }

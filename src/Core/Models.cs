@@ -1,5 +1,11 @@
 namespace Cinder.Core;
 
+public enum Method { Random, Zeros, ThreePass }
+
+public enum ItemKind { File, Folder, Link, LeftAlone }
+
+public enum Outcome { Pending, Destroyed, WouldDestroy, Failed, LeftAlone, NotReached }
+
 public sealed class PlanItem
 {
     public string Path { get; set; } = "";

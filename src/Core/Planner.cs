@@ -145,7 +145,7 @@ public static class Planner
         }
         PlanItem planned = new() { Path = path, Kind = ItemKind.File, Attributes = attrs, Links = (int)info.Links, Network = network };
         // If the size query fails, Size and OnDisk stay at zero but the file is still planned.
-        if (Native.GetFileInformationByHandleEx(handle, Native.ClassStandardInfo, out Native.StandardInfo sizes, Marshal.SizeOf<Native.StandardInfo>()))
+        if (Native.GetFileInformationByHandleEx(handle, Native.FileStandardInfo, out Native.StandardInfo sizes, Marshal.SizeOf<Native.StandardInfo>()))
         {
             planned.Size = sizes.EndOfFile; planned.OnDisk = sizes.AllocationSize;
         }

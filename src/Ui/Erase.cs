@@ -64,7 +64,7 @@ public sealed class RecyclePage : PageBase
 
             // A drive whose volume is no longer listed falls back to its root as the title and an
             // unknown kind.
-            var head = Kit.Line_(10, Kit.T(vol?.Display ?? group.Key, 16, strong:true),
+            var head = Kit.Line_(10, Kit.T(vol?.Display ?? group.Key, 16, bold: true),
                 Kit.Chip(Drives.KindName(vol?.Kind ?? MediaKind.Unknown), vol != null && vol.Kind == MediaKind.Internal ? Kit.Good : Kit.Watch),
                 Kit.T(Fmt.Count(items.Count, "item", "items") + "  ·  " + Fmt.Size(items.Sum(i => i.Size)), 12.5, Kit.Dim));
             var c = Kit.Stack(12, head, tab);
@@ -164,7 +164,7 @@ public sealed class ErasePage : PageBase
 
             // Bus 7 picks the alternative glyph; every other bus uses the default one.
             var head = Kit.Line_(10,
-                Kit.Glyph(d.Bus == 7 ? "\uE88E" : "\uE7F1", 20, Kit.Accent), Kit.T(d.Name, 17, strong:true),
+                Kit.Glyph(d.Bus == 7 ? "\uE88E" : "\uE7F1", 20, Kit.Accent), Kit.T(d.Name, 17, bold: true),
                 Kit.Chip(Drives.KindName(d.Kind), d.Kind == MediaKind.Internal ? Kit.Good : Kit.Watch),
                 Kit.T($"Disk {d.Number}", 12.5, Kit.Dim));
             var card = Kit.Card(Kit.Stack(12, head, facts, Kit.T(WholeDrive.Advice(d.Kind), 12.5, Kit.Dim, wrap:true), erase), 16);
@@ -217,7 +217,7 @@ public sealed class ErasePage : PageBase
             StopEvent = @"Local\Cinder-stop-" + Guid.NewGuid().ToString("N"),
         };
         request.Model = d.Model;
-        App.StartJob("Erasing " + d.Name, blocking:false, control =>
+        App.StartJob("Erasing " + d.Name, canPause:false, control =>
         {
             // The event is created here, before the helper starts, under a fresh per-run name in
             // the Local namespace, so the helper can open it by the name carried in the request

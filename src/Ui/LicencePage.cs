@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Cinder.Core;
-using Cinder.Wiping;
 using Microsoft.Win32;
 using Mint.Client;
 
@@ -53,7 +52,7 @@ public sealed class LicencePage : PageBase
 
     public LicencePage()
     {
-        _state = Kit.T("", 24, semi: true);
+        _state = Kit.T("", 24, bold: true);
         _message = Kit.T("", 13.5, wrap: true);
         _detail = Kit.T("", 12.5, Kit.Dim, wrap: true);
         _note = Kit.T("", 12.5, Kit.Dim, wrap: true);

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Cinder.Wiping;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
@@ -27,7 +26,7 @@ public sealed class LockScreen : UserControl
     public LockScreen()
     {
         _key = new TextBox { Width = 330, TextAlignment = TextAlignment.Left, CharacterCasing = CharacterCasing.Upper };
-        _title = Kit.T("", 24, semi: true);
+        _title = Kit.T("", 24, bold: true);
         _message = Kit.T("", 13.5, Kit.Dim, wrap: true);
         _note = Kit.T("", 12.5, Kit.Bad, wrap: true);
         _activate = new Button { Content = "Enter licence key" };
@@ -65,7 +64,7 @@ public sealed class LockScreen : UserControl
         // empty.
         _note.Visibility = Visibility.Collapsed;
 
-        var name = Kit.T("Cinder", 19, semi: true);
+        var name = Kit.T("Cinder", 19, bold: true);
         name.Margin = new Thickness(11, 0, 0, 0);
         var brand = Kit.Line_(0, MainWindow.Logo(30), name);
         brand.Margin = new Thickness(0, 0, 0, 22);

@@ -52,7 +52,7 @@ public sealed class LogPage : PageBase
         _bytes.Set(Fmt.Size(rows.Sum(r => r.Bytes)));
         // The count is always shown; the warning tone is applied only when at least one entry has
         // failures.
-        _problems.Set(rows.Count(r => r.Failures.Count > 0).ToString("N0"), tone: rows.Any(r => r.Failures.Count > 0) ? Kit.Watch : null);
+        _problems.Set(rows.Count(r => r.Failures.Count > 0).ToString("N0"), color: rows.Any(r => r.Failures.Count > 0) ? Kit.Watch : null);
 
         _list.Children.Clear();
         _list.Children.Add(Kit.T(names

@@ -89,7 +89,7 @@ public static class ReportWindow
         body.Content = Kit.Stack(14,
             Kit.T("Erasure report", 20, bold: true),
             Kit.Card(t),
-            Kit.T(Scope, 12, brush: Kit.Faint, wrap: true));
+            Kit.T(Scope, 12, fg: Kit.Faint, wrap: true));
         page.Children.Add(body);
 
         win.Content = page;

@@ -1,0 +1,6 @@
+namespace Cinder.Core;
+
+public static class Journal
+{
+    public static (int made, int wanted) Cycle(string workFolder, string root, JobControl control) => throw new NotImplementedException();
+}
