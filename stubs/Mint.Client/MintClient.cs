@@ -56,8 +56,8 @@ public sealed class UpdateVerificationException(string message) : Exception(mess
 /// </summary>
 public sealed class MintClient(MintOptions options)
 {
-    // The trial record in DataDirectory: line 1 the local date of first use, line 2 the latest local
-    // date seen since, both yyyy-MM-dd. It is written only here, and only ever later dates into line 2.
+    // The trial record: line 1 the local date of first use, line 2 the latest local date seen since,
+    // both yyyy-MM-dd. It is written only here, and only ever later dates into line 2.
     private const string TrialFile = "trial";
     // Any "*.lic" file in DataDirectory is taken for a licence file. None is genuine, since nothing
     // here can sign one, so it is ignored and reported.
@@ -66,7 +66,7 @@ public sealed class MintClient(MintOptions options)
 
     private readonly object _gate = new();
 
-    /// <summary>The state on this PC, read afresh from DataDirectory; the first read starts the trial.</summary>
+    /// <summary>The state on this PC, read afresh; the first read starts the trial.</summary>
     public LicenceStatus GetStatus()
     {
         lock (_gate)
@@ -74,19 +74,30 @@ public sealed class MintClient(MintOptions options)
             Directory.CreateDirectory(options.DataDirectory);
             bool rejected = Directory.EnumerateFiles(options.DataDirectory, LicencePattern).Any();
             var today = DateOnly.FromDateTime(DateTime.Now);
-            string file = Path.Combine(options.DataDirectory, TrialFile);
-            if (!File.Exists(file)) File.WriteAllText(file, $"{Stamp(today)}\n{Stamp(today)}\n");
-
-            var lines = File.ReadAllLines(file);
-            if (lines.Length == 0 || !TryDate(lines[0], out var start))
-                return Ended("The trial record on this PC is damaged, so the trial counts as ended.", rejected);
-            // Setting the clock back gains nothing: the count runs from the latest date ever seen.
-            var seen = lines.Length > 1 && TryDate(lines[1], out var s) && s > today ? s : today;
-            if (lines.Length < 2 || lines[1].Trim() != Stamp(seen)) File.WriteAllText(file, $"{Stamp(start)}\n{Stamp(seen)}\n");
+            // The record is kept in DataDirectory and again for this Windows user, so another data
+            // folder does not begin another trial: the earliest start and the latest date seen win.
+            string[] files = [Path.Combine(options.DataDirectory, TrialFile),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Mint", options.Product, TrialFile)];
+            DateOnly? first = null;
+            var seen = today;
+            foreach (var file in files.Where(File.Exists))
+            {
+                var lines = File.ReadAllLines(file);
+                if (lines.Length == 0 || !TryDate(lines[0], out var began))
+                    return Ended("The trial record on this PC is damaged, so the trial counts as ended.", rejected);
+                if (first is null || began < first) first = began;
+                // Setting the clock back gains nothing: the count runs from the latest date ever seen.
+                if (lines.Length > 1 && TryDate(lines[1], out var s) && s > seen) seen = s;
+            }
+            var start = first ?? today;
+            foreach (var file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                File.WriteAllText(file, $"{Stamp(start)}\n{Stamp(seen)}\n");
+            }
             // A first use later than any date seen on this PC was not written by this client.
             if (start > seen)
                 return Ended("The trial record on this PC has a start date in the future, so the trial counts as ended.", rejected);
-
             var end = start.AddDays(options.TrialDays);
             int left = options.TrialDays - (seen.DayNumber - start.DayNumber);
             if (left <= 0) return Ended($"The free trial ended on {end:d MMM yyyy}.", rejected);

@@ -25,6 +25,9 @@ public sealed class LicensingFolder : IDisposable
     public LicensingFolder()
     {
         Directory.CreateDirectory(DataDir);
+        // The stand-in keeps a second copy of the trial record for this user, under the local
+        // application data folder (XDG_DATA_HOME on Linux): a fresh one here too.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataDir, "user"));
         Paths.Init(["--data", DataDir]);
         LicenceDir = Paths.LicenceDir;
         Licensing.Reload();
