@@ -114,7 +114,7 @@ public sealed class JobControl
         if (!_run.IsSet || (Hold?.Invoke() ?? false))
         {
             var since = Environment.TickCount64;
-            while (!Cancelled && (!_run.IsSet || (Hold?.Invoke() ?? false))) _run.Wait(500);
+            while (!Cancelled && (!_run.IsSet || (Hold?.Invoke() ?? false))) (_run.IsSet ? _cancel.Token.WaitHandle : _run.WaitHandle).WaitOne(500);
             // Time spent held counts as paused, so it is left out of Seconds as well.
             Progress.PausedMs += Environment.TickCount64 - since;
         }

@@ -27,14 +27,17 @@ public class JobControlTests
     }
 
     [Fact]
-    public async Task A_hold_keeps_the_job_waiting_and_its_time_is_left_out_of_the_speed()
+    public async Task A_hold_is_asked_every_half_second_and_its_time_is_left_out_of_the_speed()
     {
         bool held = true;
-        var c = new JobControl { Hold = () => held };
+        int asked = 0;
+        var c = new JobControl { Hold = () => { Interlocked.Increment(ref asked); return held; } };
         var job = Task.Run(c.Checkpoint);
         await StillWaiting(job, 700);
         held = false;
         Assert.True(await job.WaitAsync(TimeSpan.FromSeconds(2)));
+        // Asked again every half second, not in a busy loop.
+        Assert.InRange(asked, 2, 5);
         Assert.True(c.Progress.PausedMs >= 700);
         Assert.InRange(c.Progress.Seconds, 0.001, 0.5);
 
