@@ -111,13 +111,7 @@ public static class Drives
     /// a drive letter or a folder a volume is mounted on.</summary>
     public static IEnumerable<int> DisksOf(string root)
     {
-        if (!root.EndsWith('\\')) root += '\\';
-        var name = new StringBuilder(64);
-        // The volume's own name without the trailing backslash opens the volume, not its root folder.
-        string device = Native.GetVolumeNameForVolumeMountPointW(root, name, name.Capacity) ? name.ToString().TrimEnd('\\')
-            : root.Length == 3 && root[1] == ':' ? @"\\.\" + root[..2] : "";
-        if (device == "") return new List<int>();
-        using SafeFileHandle h = Native.CreateFileW(device, 0, Native.FILE_SHARE_READ | Native.FILE_SHARE_WRITE,
+        using SafeFileHandle h = Native.CreateFileW(Native.VolumePath(root), 0, Native.FILE_SHARE_READ | Native.FILE_SHARE_WRITE,
             IntPtr.Zero, Native.OPEN_EXISTING, 0, IntPtr.Zero);
         if (h.IsInvalid) return new List<int>();
         // VOLUME_DISK_EXTENTS: a count, then 24-byte DISK_EXTENTs that start with the disk number.
@@ -178,7 +172,7 @@ public static class Drives
             {
                 if (!Native.GetDiskFreeSpaceExW(root, out long available, out long total, out _)) continue;
                 var v = new VolumeInfo { Root = root, Size = total, Free = available, DriveType = Native.GetDriveTypeW(root) };
-                try { (v.Label, v.FileSystem) = Native.VolumeFacts(root); } catch { }
+                (v.Label, v.FileSystem) = Native.VolumeFacts(root);
                 v.System = root.Equals(system, StringComparison.OrdinalIgnoreCase);
                 v.Paging = paging.Contains(char.ToUpperInvariant(root[0]));
                 if (v.DriveType == Native.DRIVE_REMOTE) { v.Kind = MediaKind.Network; list.Add(v); continue; }

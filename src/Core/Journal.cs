@@ -47,7 +47,7 @@ public static class Journal
     /// <summary>The journal's size plus its trim step in bytes, or null when it cannot be read.</summary>
     private static long? Size(string root)
     {
-        using var volume = Native.CreateFileW(Mop.VolumePath(root), Native.Generic.Read, Native.ShareFlags.All,
+        using var volume = Native.CreateFileW(Native.VolumePath(root), Native.Generic.Read, Native.ShareFlags.All,
             IntPtr.Zero, Native.OpenFlags.OpenExisting, 0, IntPtr.Zero);
         // USN_JOURNAL_DATA: MaximumSize at 40, AllocationDelta at 48.
         byte[] data = new byte[80];

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Text;
 using Microsoft.Win32.SafeHandles;
 
 namespace Cinder.Core;
@@ -37,7 +36,7 @@ public static class Mop
         // Both callers give clusters: FreeSpace the volume bitmap's free runs, Shredder the
         // extents Native.Extents reported.
         var wanted = runs.Where(r => r.Offset >= 0 && r.Length > 0).ToList();
-        using var volume = Native.CreateFileW(VolumePath(root), Native.Generic.Read | Native.Generic.Write,
+        using var volume = Native.CreateFileW(Native.VolumePath(root), Native.Generic.Read | Native.Generic.Write,
             Native.ShareFlags.All, IntPtr.Zero, Native.OpenFlags.OpenExisting, 0, IntPtr.Zero);
         if (volume.IsInvalid) return null;
         var covered = new HashSet<long>();
@@ -100,15 +99,5 @@ public static class Mop
             if (whole) covered.Add(start);
         }
         return covered;
-    }
-
-    /// <summary>The name that opens the volume itself: "\\.\C:" for a drive letter, the
-    /// \\?\Volume{…} name without its last backslash for a volume mounted in a folder.</summary>
-    internal static string VolumePath(string root)
-    {
-        var r = root.TrimEnd('\\');
-        if (r.Length == 2 && r[1] == ':') return @"\\.\" + r;
-        var name = new StringBuilder(100);
-        return Native.GetVolumeNameForVolumeMountPointW(r + @"\", name, name.Capacity) ? name.ToString().TrimEnd('\\') : @"\\.\" + r;
     }
 }

@@ -99,7 +99,7 @@ public sealed class FreeSpacePage : PageBase
         // The helper asks for an administrator and waits for Windows, so it runs off the UI thread.
         var reply = await Task.Run(() => Elevation.Call(new HelperRequest { Cmd = "trim", Volume = v.Root }));
         Logbook.Trim(App.Data!, v, reply);
-        var message = v.Letter + ": " + (reply.Message != "" ? reply.Message : reply.Ok ? "Windows sent TRIM for the free space." : "Windows did not TRIM the drive.");
+        var message = v.Letter + ": " + reply.Message;
         Kit.Say(_note, reply.Ok ? ActionResult.Done(message) : ActionResult.Fail(message, reply.Cancelled));
         button.IsEnabled = App.Running == null;
     }
