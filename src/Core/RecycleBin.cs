@@ -26,6 +26,9 @@ public static class RecycleBin
         // Only removable (2) and fixed (3) drives get a bin; every other drive type yields null
         // before any path is built.
         if (v.DriveType is not (2 or 3)) return null;
+        // A folder sandbox's bin is on the volume that holds the folder; the other volumes have none there.
+        if (Sandbox.Active && !Sandbox.IsVolume
+            && !v.Root.Equals(Native.VolumeRoot(Sandbox.Root!), StringComparison.OrdinalIgnoreCase)) return null;
         string root = (Sandbox.Active && !Sandbox.IsVolume ? Sandbox.Root : v.Root.TrimEnd('\\'))
                       + "\\$Recycle.Bin";
         // FAT and exFAT have no ACLs: the shell keeps one shared folder that

@@ -41,7 +41,7 @@ public sealed class FreeSpacePage : PageBase
             if (v.Trim == true)
             {
                 var trim = Kit.Ghost("Ask Windows to TRIM " + v.Letter);
-                trim.IsEnabled = App.Running == null;
+                trim.IsEnabled = App.Running == null && why == null;
                 trim.Click += (_, _) => Trim(v, trim);
                 buttons.Children.Add(trim);
             }
@@ -99,8 +99,7 @@ public sealed class FreeSpacePage : PageBase
         // The helper asks for an administrator and waits for Windows, so it runs off the UI thread.
         var reply = await Task.Run(() => Elevation.Call(new HelperRequest { Cmd = "trim", Volume = v.Root }));
         Logbook.Trim(App.Data!, v, reply);
-        var message = v.Letter + ": " + reply.Message;
-        Kit.Say(_note, reply.Ok ? ActionResult.Done(message) : ActionResult.Fail(message, reply.Cancelled));
+        Kit.Say(_note, reply.Ok ? ActionResult.Done(reply.Message) : ActionResult.Fail(reply.Message, reply.Cancelled));
         button.IsEnabled = App.Running == null;
     }
 }

@@ -53,7 +53,7 @@ public static class ReportWindow
         var t = new Table(("", 1.0, false), ("", 3.0, false));
         // The first column is drawn dim and the second in the normal colour, matching the grey
         // labels in print and on the web page.
-        t.SetRows(Rows(r).Select(x => new[] { x.What, x.Value }).ToList(), (_, c) => c == 0 ? Kit.Dim : Kit.Fg);
+        t.SetRows(Rows(r).Select(x => new[] { x.What, x.Value }).ToList(), (_, c) => c == 0 ? Kit.Dim : Kit.Fg, wrap: true);
 
         var print = new Button { Content = "Print" };
         print.Click += (_, _) => Print(r);
