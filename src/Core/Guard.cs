@@ -230,7 +230,7 @@ public static class Guard
     /// <summary>Whether a drive may be worked on as a volume. Any ordinary disk drive is fair game.</summary>
     public static string? WhyNotVolume(VolumeInfo v)
     {
-        if (Sandbox.Asked && !Sandbox.Active) return Sandbox.Problem;
+        if (Sandbox.Asked && !Sandbox.Active) return Sandbox.Problem ?? "The sandbox that was asked for is not in force.";
         // Its free space belongs to the server, and a drive letter mapped to a
         // computer that has gone offline answers as if it were full rather than gone.
         if (v.DriveType == 4 || v.Kind == MediaKind.Network)
@@ -252,7 +252,7 @@ public static class Guard
     {
         // These three checks repeat DiskRule's, because the sandbox branch below returns before
         // DiskRule runs.
-        if (Sandbox.Asked && !Sandbox.Active) return Sandbox.Problem;
+        if (Sandbox.Asked && !Sandbox.Active) return Sandbox.Problem ?? "The sandbox that was asked for is not in force.";
         if (d.Size <= 0) return "Windows does not report a size for it.";
         if (d.Volumes.Any(v => v.System)) return "It is the drive Windows runs from.";
         if (d.Volumes.Any(v => v.Paging)) return "Windows uses it for paging or hibernation.";

@@ -65,7 +65,9 @@ public sealed class Shredder
         var progress = _control.Progress;
         // Each pass writes the data once, and verify reads it once more, so the progress total is
         // the size on disk times that count.
-        var writes = Pattern.For(_options.Method).Length + (_options.Verify ? 1 : 0);
+        var passes = Pattern.For(_options.Method);
+        var writes = passes.Length + (_options.Verify ? 1 : 0);
+        foreach (var pass in passes) pass.Dispose();
         progress.Phase = _options.DryRun ? "Working out what would happen" : "Shredding";
         progress.BytesTotal = plan.OnDisk * writes;
         progress.ItemsTotal = plan.Items.Count;
@@ -234,10 +236,10 @@ public sealed class Shredder
         // Extra streams are data the file browser never shows, so they are overwritten too.
         foreach (var (name, _) in Native.Streams(path))
         {
-            // Before each stream is overwritten, the detail already holds what was done so far. If
-            // this write throws, Failure can then say what had been completed.
-            item.Detail = string.Join("; ", detail) + "; ";
+            // After each stream is overwritten, the detail holds what was done so far. If a later
+            // write throws, Failure can then say what had been completed.
             detail.Add($"stream \"{name}\": " + Overwrite(item, name, root));
+            item.Detail = string.Join("; ", detail);
         }
 
         detail.Add(Overwrite(item, null, root));
