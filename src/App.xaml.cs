@@ -139,10 +139,10 @@ public partial class App : Application
 
         string? Arg(string name)
         {
-            // Returns the value after the flag, or null when the flag is missing or is the last
-            // argument.
+            // Returns the value after the flag, or null when the flag is missing, is the last
+            // argument or is followed by another flag.
             int i = Array.IndexOf(e.Args, name);
-            return i < 0 || i + 1 >= e.Args.Length ? null : e.Args[i + 1];
+            return i < 0 || i + 1 >= e.Args.Length || e.Args[i + 1].StartsWith("--") ? null : e.Args[i + 1];
         }
 
         void ApplyTheme() => Kit.ApplyTheme(theme ?? Data!.LoadSettings().Theme);

@@ -14,7 +14,7 @@ public static class Program
     static string? Arg(string[] args, string name, int offset = 1)
     {
         int i = Array.IndexOf(args, name);
-        return i < 0 || i + offset >= args.Length ? null : args[i + offset];
+        return i < 0 || i + offset >= args.Length || args[i + offset].StartsWith("--") ? null : args[i + offset];
     }
 
     // Everything after the flag. The shell was splitting the command line again wherever its
@@ -83,7 +83,7 @@ public static class Program
                 var u = check.Update;
                 if (u is null)
                     return Report(
-                        $"Update check: this is version {Licensing.Version}; the latest is {check.LatestVersion}. Nothing newer.", false);
+                        $"Update check: this is version {Licensing.Version}; the latest is {check.LatestVersion}. Nothing newer.", true);
                 string line = $"Update check: version {u.Version} is available ({u.Size:N0} bytes), signature verified.";
                 if (args.Contains("--download"))
                 {

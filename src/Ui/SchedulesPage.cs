@@ -39,7 +39,8 @@ public sealed class SchedulesPage : PageBase
             if (!s.Tray && _startup.IsChecked == true)
             {
                 // Don't leave us set to start at sign-in with nowhere to run from.
-                App.StartsWithWindows = false;
+                try { App.StartsWithWindows = false; }
+                catch (Exception e) { Log.Write("Autostart: " + e.Message); }
                 _startup.IsChecked = false;
             }
         };
