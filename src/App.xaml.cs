@@ -44,10 +44,10 @@ public partial class App : Application
 
         // Closing the window may only hide it to the tray.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        DispatcherUnhandledException += (_, ex) =>
+        DispatcherUnhandledException += (_, args) =>
         {
-            Log.Write("UI: " + ex.Exception);
-            ex.Handled = true;
+            Log.Write("UI: " + args.Exception);
+            args.Handled = true;
         };
 
         // --shot saves a picture of each page into a folder, rendered in software.

@@ -117,10 +117,10 @@ public static class Program
                 return 2;
             }
         }
-        var helper = Arg(args, "--elevated", 1);
+        var pipeName = Arg(args, "--elevated", 1);
         // The helper is dispatched before --plan and friends, so an elevated run does nothing
         // else.
-        if (helper is not null) return Core.Elevation.RunHelper(helper);
+        if (pipeName is not null) return Core.Elevation.RunHelper(pipeName);
         var planPath = Arg(args, "--plan", 1);
         if (planPath is not null)
         {

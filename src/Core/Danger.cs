@@ -32,11 +32,11 @@ public static class Danger
         if (h.IsInvalid) throw Native.Error("Opening the file");
 
         // Recheck the handle that is actually kept, in case the file changed in between.
-        (uint a, uint t) = AttributesAndTag(h);
+        (uint keptAttr, uint keptTag) = AttributesAndTag(h);
         // The same test again on the kept handle: the path could have been swapped for a link
         // between the two opens.
-        if ((a & FILE_ATTRIBUTE_DIRECTORY) != 0 || ((a & FILE_ATTRIBUTE_REPARSE_POINT) != 0
-            && t is IO_REPARSE_TAG_SYMLINK or IO_REPARSE_TAG_MOUNT_POINT))
+        if ((keptAttr & FILE_ATTRIBUTE_DIRECTORY) != 0 || ((keptAttr & FILE_ATTRIBUTE_REPARSE_POINT) != 0
+            && keptTag is IO_REPARSE_TAG_SYMLINK or IO_REPARSE_TAG_MOUNT_POINT))
         { h.Dispose(); throw new GuardException($"Refused: {path}. It is a link or a folder; its target is never overwritten."); }
         return h;
     }

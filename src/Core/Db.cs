@@ -12,15 +12,15 @@ namespace Cinder.Core;
 /// </summary>
 public sealed class Db : IDisposable
 {
-    private readonly SqliteConnection _c;
+    private readonly SqliteConnection _connection;
     private readonly object _gate = new();
 
     public Db()
     {
         Paths.EnsureDataDir();
         var b = new SqliteConnectionStringBuilder { DataSource = Paths.DbFile };
-        _c = new SqliteConnection(b.ToString());
-        _c.Open();
+        _connection = new SqliteConnection(b.ToString());
+        _connection.Open();
         // WAL lets readers run alongside a writer; busy_timeout makes a second process wait up to
         // 5000 ms for a lock before failing.
         Exec("PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; PRAGMA busy_timeout=5000;");
@@ -35,7 +35,7 @@ CREATE TABLE IF NOT EXISTS pending (dir TEXT PRIMARY KEY, ts INTEGER NOT NULL);
 CREATE TABLE IF NOT EXISTS state (key TEXT PRIMARY KEY, value TEXT NOT NULL);");
     }
 
-    public void Dispose() => _c.Dispose();
+    public void Dispose() => _connection.Dispose();
 
     /// <summary>
     /// Null argument values are bound as DBNull, so a null lands as SQL NULL; on a NOT NULL column
@@ -43,7 +43,7 @@ CREATE TABLE IF NOT EXISTS state (key TEXT PRIMARY KEY, value TEXT NOT NULL);");
     /// </summary>
     private SqliteCommand Cmd(string sql, params (string, object?)[] args)
     {
-        var cmd = _c.CreateCommand();
+        var cmd = _connection.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
         return cmd;
@@ -221,7 +221,7 @@ public static class Logbook
     {
         // Settings are read per call, so a change to LogNames applies to the next operation
         // logged.
-        bool names = db.LoadSettings().LogNames;
+        bool logNames = db.LoadSettings().LogNames;
         var failed = r.Items.Where(i => i.Outcome == Outcome.Failed).ToList();
         var row = new LogRow
         {
@@ -235,9 +235,9 @@ public static class Logbook
                       (r.LeftInFreeSpace.Count > 0 ? $", {r.LeftInFreeSpace.Count} with an old copy left in free space" : "")
                     : $"Completed: {r.Destroyed} destroyed" + (r.LeftAlone > 0 ? $", {r.LeftAlone} left alone" : "")),
             // Failures are grouped: a thousand files on a dead drive is one line, not a thousand.
-            Failures = names ? failed.Select(i => i.Path + ": " + i.Detail).ToList()
+            Failures = logNames ? failed.Select(i => i.Path + ": " + i.Detail).ToList()
                 : failed.GroupBy(i => Reason(i.Detail)).Select(g => g.Count() == 1 ? g.Key : $"{g.Count()} items: {g.Key}").ToList(),
-            Names = names ? r.Items.Where(i => i.Outcome == Outcome.Destroyed).Select(i => i.Path).ToList() : new(),
+            Names = logNames ? r.Items.Where(i => i.Outcome == Outcome.Destroyed).Select(i => i.Path).ToList() : new(),
         };
         // A dry run builds the row for display but never writes it; its Id stays 0.
         if (!r.DryRun) row.Id = db.AddLog(row);

@@ -96,11 +96,11 @@ public static class Elevation
     }
 
     /// <summary>The administrator copy's side (--elevated PIPE): takes the request from the pipe and sends the replies back.</summary>
-    public static int RunHelper(string arg)
+    public static int RunHelper(string pipeName)
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", arg, PipeDirection.InOut);
+            using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
             pipe.Connect(10000);
             using var reader = new StreamReader(pipe, leaveOpen: true);
             using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };

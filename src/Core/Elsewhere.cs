@@ -52,13 +52,13 @@ public static class Elsewhere
                 list.Add("File History has never been set up for this user, so it holds no copies.");
                 return list;
             }
-            var x = System.Xml.Linq.XDocument.Load(file);
+            var doc = System.Xml.Linq.XDocument.Load(file);
             // Falls back from the URL to the name, and then to a generic phrase, so the message
             // always names some destination.
-            string target = x.Descendants("TargetUrl").FirstOrDefault()?.Value
-                            ?? x.Descendants("TargetName").FirstOrDefault()?.Value
+            string target = doc.Descendants("TargetUrl").FirstOrDefault()?.Value
+                            ?? doc.Descendants("TargetName").FirstOrDefault()?.Value
                             ?? "the backup drive";
-            var folders = x.Descendants("UserFolder").Select(e => e.Value.Trim()).Where(f => f != "").ToList();
+            var folders = doc.Descendants("UserFolder").Select(e => e.Value.Trim()).Where(f => f != "").ToList();
             // The user's standard library folders are added to whatever the configuration lists,
             // so an item under Documents counts as covered even when no UserFolder entry names it.
             foreach (var special in new[] { Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.MyPictures,
@@ -68,7 +68,7 @@ public static class Elsewhere
                 string p = Environment.GetFolderPath(special);
                 if (p is { Length: > 0 }) folders.Add(p);
             }
-            var excluded = x.Descendants("FolderExclude").Concat(x.Descendants("ExcludeFolder"))
+            var excluded = doc.Descendants("FolderExclude").Concat(doc.Descendants("ExcludeFolder"))
                              .Select(e => e.Value.Trim()).Where(f => f != "").ToList();
             // An item counts only when it sits inside a backed-up folder and inside no excluded
             // one; trailing backslashes are cut so both forms of a folder path compare alike.

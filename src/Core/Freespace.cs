@@ -163,7 +163,7 @@ public static class FreeSpace
                     // Give back fill files worth up to twice the margin and fill again, so the
                     // space that was kept free is written over too. On even rounds the files
                     // past the last free run go first, on odd rounds the lowest ones.
-                    long top = freeNow is { Count: > 0 } ? freeNow.Max(r => r.v + r.n) : long.MaxValue;
+                    long top = freeNow is { Count: > 0 } ? freeNow.Max(r => r.lcn + r.n) : long.MaxValue;
                     var owned = Enumerable.Range(0, handles.Count)
                                           .Select(i => (i, lcn: FirstClusterOf(handles[i])))
                                           .ToList();
@@ -211,8 +211,8 @@ public static class FreeSpace
                     // Step of a quarter of the margin in clusters, held between 1 and 2048.
                     int step = (int)Math.Clamp(margin / 4 / cs, 1, 2048);
                     var covered = Mop.Cover(v.Root, dir,
-                        freeNow.Select(r => (r.v, r.n, "")).ToList(), cs, step);
-                    if (covered != null) freeNow = freeNow.Where(r => !covered.Contains(r.v)).ToList();
+                        freeNow.Select(r => (r.lcn, r.n, "")).ToList(), cs, step);
+                    if (covered != null) freeNow = freeNow.Where(r => !covered.Contains(r.lcn)).ToList();
                 }
                 report.Unreached = freeNow == null ? -1 : freeNow.Sum(r => r.n) * cs;
             }
@@ -275,12 +275,12 @@ public static class FreeSpace
         long before = Table();
         if (before <= 0) { report.Notes.Add("The size of the file table could not be read, so its free entries were not reused."); return 0; }
         byte[] record = new byte[600];
-        int n2 = 0;
+        int added = 0;
         try
         {
-            while (n2 < most && control.Checkpoint())
+            while (added < most && control.Checkpoint())
             {
-                string name = $"t-{n2:x7}";
+                string name = $"t-{added:x7}";
                 string path = Path.Combine(dir, name);
                 using (var h = Danger.CreateOwn(path, false, false))
                 using (var s = new FileStream(h, FileAccess.Write, 1, false))
@@ -289,16 +289,16 @@ public static class FreeSpace
                     s.Write(record);
                 }
                 made.Add(path);
-                n2++;
-                control.Progress.Current = $"{n2:N0} entries";
+                added++;
+                control.Progress.Current = $"{added:N0} entries";
                 // Checked every 256 files: stop once the table has grown past its starting size,
                 // or the free space falls below half the margin or 8 MiB, whichever is larger.
-                if (n2 % 256 == 0 && (Table() > before || Native.GetDiskFreeSpaceExW(dir, out long freeNow, out _, out _) && freeNow < Math.Max(margin / 2, 8L << 20)))
+                if (added % 256 == 0 && (Table() > before || Native.GetDiskFreeSpaceExW(dir, out long freeNow, out _, out _) && freeNow < Math.Max(margin / 2, 8L << 20)))
                     break;
             }
         }
         catch (Win32Exception e) when (e.NativeErrorCode is 39 or 112) { /* full: the goal */ }
-        return n2;
+        return added;
     }
 
     /// <summary>Removes a work folder and the files Cinder put in it. Returns true when the folder is gone.</summary>
@@ -310,10 +310,10 @@ public static class FreeSpace
             // Delete exactly what Cinder created, nothing else that might be inside it.
             foreach (var f in Directory.EnumerateFiles(dir))
             {
-                var n = Path.GetFileName(f);
+                var name = Path.GetFileName(f);
                 // Only names Cinder makes are deleted; anything else keeps the folder from being
                 // removed, so it is reported as not cleaned.
-                if (n == Note || n.StartsWith("fill-") || n.StartsWith("t-"))
+                if (name == Note || name.StartsWith("fill-") || name.StartsWith("t-"))
                     try { Danger.DeleteFile(f); } catch (Exception e) { Log.Write("Clean-up of " + f + ": " + e.Message); }
             }
             Danger.RemoveFolder(dir);

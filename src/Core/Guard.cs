@@ -57,10 +57,10 @@ public static class Guard
 
         // The whole user-profile tree, whatever account it is, read from the
         // places Windows itself says it is: the known folders and the registry.
-        string here = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        ProtectWhole(here, "a user profile folder");
-        ProtectWhole(Path.GetDirectoryName(here), "the folder that holds every user profile");
-        ProtectWhole(Path.Combine(here, "AppData"), "a user profile's AppData folder");
+        string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        ProtectWhole(profile, "a user profile folder");
+        ProtectWhole(Path.GetDirectoryName(profile), "the folder that holds every user profile");
+        ProtectWhole(Path.Combine(profile, "AppData"), "a user profile's AppData folder");
         ProtectWhole(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                      "a user profile's AppData folder");
         ProtectWhole(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -125,8 +125,8 @@ public static class Guard
         if (Sandbox.Asked && !Sandbox.Active)
             return Sandbox.Problem ?? "The sandbox that was asked for is not in force.";
 
-        string? safety = Rule(path, out string? real);
-        if (safety is not null) return safety;
+        string? why = Rule(path, out string? real);
+        if (why is not null) return why;
         // Rule sets real whenever it returns null, so the null-forgiving use here holds.
         if (Sandbox.Active && !Sandbox.Holds(real!))
             return $"The sandbox is on, and this is outside the sandbox folder ({Sandbox.Root}).";

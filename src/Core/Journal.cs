@@ -6,8 +6,7 @@ namespace Cinder.Core;
 /// </summary>
 public static class Journal
 {
-    // FSCTL_QUERY_USN_JOURNAL
-    private const uint QueryJournal = 0x900F4;
+    private const uint FSCTL_QUERY_USN_JOURNAL = 0x900F4;
 
     // Windows' usual journal: 32 MiB kept, trimmed 8 MiB at a time. Used when the drive will
     // not say (not an administrator, or no journal to ask about).
@@ -51,7 +50,7 @@ public static class Journal
             IntPtr.Zero, Native.OpenFlags.OpenExisting, 0, IntPtr.Zero);
         // USN_JOURNAL_DATA: MaximumSize at 40, AllocationDelta at 48.
         byte[] data = new byte[80];
-        return !volume.IsInvalid && Native.DeviceIoControl(volume, QueryJournal, null, 0, data, data.Length, out int n, IntPtr.Zero) && n >= 56
+        return !volume.IsInvalid && Native.DeviceIoControl(volume, FSCTL_QUERY_USN_JOURNAL, null, 0, data, data.Length, out int n, IntPtr.Zero) && n >= 56
             ? BitConverter.ToInt64(data, 40) + BitConverter.ToInt64(data, 48)
             : null;
     }

@@ -10,8 +10,7 @@ namespace Cinder.Core;
 /// </summary>
 public static class Mop
 {
-    // FSCTL_MOVE_FILE
-    private const uint MoveFile = 0x90074;
+    private const uint FSCTL_MOVE_FILE = 0x90074;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MoveData
@@ -84,7 +83,7 @@ public static class Mop
                 if (under.n > 0) { at = Math.Min(end, under.lcn + under.n); continue; }
                 long next = mine.Where(e => e.lcn > at).Select(e => e.lcn).DefaultIfEmpty(end).Min();
                 var move = new MoveData { File = file.DangerousGetHandle(), Vcn = 0, Lcn = at, Count = (uint)Math.Min(clusters, Math.Min(end, next) - at) };
-                if (DeviceIoControl(volume, MoveFile, ref move, Marshal.SizeOf<MoveData>(), IntPtr.Zero, 0, out _, IntPtr.Zero))
+                if (DeviceIoControl(volume, FSCTL_MOVE_FILE, ref move, Marshal.SizeOf<MoveData>(), IntPtr.Zero, 0, out _, IntPtr.Zero))
                 {
                     at += move.Count;
                     continue;

@@ -13,7 +13,7 @@ public sealed class Pattern : IDisposable
     /// <summary>
     /// Fills the upper eight bytes of every counter block. The lower eight hold the block index.
     /// </summary>
-    private const long FillConst = 73982124770642L;
+    private const long Nonce = 73982124770642L;
 
     private readonly Aes? _aes;
     private readonly byte _fill;
@@ -59,7 +59,7 @@ public sealed class Pattern : IDisposable
         for (int i = 0; i < blocks.Length; i += 2)
         {
             blocks[i] = counter++;
-            blocks[i + 1] = FillConst;
+            blocks[i + 1] = Nonce;
         }
         // ECB over the counter blocks gives counter-mode keystream, so any range can be rebuilt
         // from its position.
@@ -72,7 +72,7 @@ public sealed class Pattern : IDisposable
             // Counter now points past the last whole block, so the tail uses the next block's
             // keystream.
             BitConverter.TryWriteBytes(block, counter);
-            BitConverter.TryWriteBytes(block[8..], FillConst);
+            BitConverter.TryWriteBytes(block[8..], Nonce);
             _aes.EncryptEcb(block, block, PaddingMode.None);
             block[..(buffer.Length - whole)].CopyTo(buffer[whole..]);
         }

@@ -416,9 +416,9 @@ public sealed class Shredder
     {
         string outcome;
         using (var handle = Danger.OpenToOverwrite(item.Path, stream))
-        using (var fail = new FileStream(handle, FileAccess.ReadWrite, 1, false))
+        using (var file = new FileStream(handle, FileAccess.ReadWrite, 1, false))
         {
-            var length = fail.Length;
+            var length = file.Length;
             var attr = Native.AttributesAndTag(handle).Attributes;
             var cluster = Cluster(root);
             List<(long Offset, long Length)>? before = null;
@@ -447,7 +447,7 @@ public sealed class Shredder
                 if (!Native.DeviceIoControl(handle, SetCompression, ref none, sizeof(ushort),
                         IntPtr.Zero, 0, out _, IntPtr.Zero))
                     throw Native.Error("Uncompressing the file");
-                fail.Flush(flushToDisk: true);
+                file.Flush(flushToDisk: true);
                 // The extents are read again after uncompressing. Abandon then records the
                 // compressed runs the file no longer uses, and those become the baseline for the
                 // overwrite pass.
@@ -464,40 +464,40 @@ public sealed class Shredder
             // the same sign. Network files are never treated as resident.
             var resident = track ? before is null
                 : !item.Network && onDisk % cluster != 0;
-            List<(long Offset, long Length)> cells;
+            List<(long Offset, long Length)> ranges;
             if (resident)
             {
                 // Windows keeps this file inside the file table: there are no extents, and any write
                 // moves it out there and back. At most one record's worth of data, one cluster here.
-                cells = [(0, length)];
+                ranges = [(0, length)];
                 Count(_tiny, root);
             }
             else if ((attr & (uint)FileAttributes.SparseFile) != 0)
             {
                 // A sparse file is rounded up to whole clusters, and only its allocated ranges are
                 // written, so the holes are never filled in.
-                fail.SetLength(RoundUp(length, cluster));
-                cells = Native.AllocatedRanges(handle, fail.Length);
+                file.SetLength(RoundUp(length, cluster));
+                ranges = Native.AllocatedRanges(handle, file.Length);
             }
             else
             {
                 // Local files grow to at least their whole allocation, so the slack past the end
                 // of the data is written over too. Example: 5,000 bytes with 4,096-byte clusters
                 // becomes 8,192.
-                if (!item.Network) fail.SetLength(Math.Max(onDisk, RoundUp(length, cluster)));
-                cells = [(0, fail.Length)];
+                if (!item.Network) file.SetLength(Math.Max(onDisk, RoundUp(length, cluster)));
+                ranges = [(0, file.Length)];
             }
 
-            var written = cells.Sum(r => r.Length);
+            var written = ranges.Sum(r => r.Length);
 
             var patterns = Pattern.For(_options.Method);
             try
             {
                 foreach (var pattern in patterns)
                 {
-                foreach (var (offset, chunkLength) in cells)
+                foreach (var (offset, chunkLength) in ranges)
                 {
-                    fail.Position = offset;
+                    file.Position = offset;
                     for (long done = 0; done < chunkLength; done += Chunk)
                     {
                         // The return value is ignored here. Any stop has to come from Checkpoint
@@ -507,25 +507,25 @@ public sealed class Shredder
                         // Each pattern is filled from the absolute file offset, so verify can
                         // rebuild the last pass's bytes for any chunk.
                         pattern.Fill(_buffer.AsSpan(0, n), offset + done);
-                        fail.Write(_buffer, 0, n);
+                        file.Write(_buffer, 0, n);
                         _report.BytesOverwritten += n;
                         _control.Progress.BytesDone += n;
                     }
                 }
-                fail.Flush(flushToDisk: true);
+                file.Flush(flushToDisk: true);
                 }
 
                 if (_options.Verify)
                 {
                     var final = patterns[^1];
-                    foreach (var (offset, chunkLength) in cells)
+                    foreach (var (offset, chunkLength) in ranges)
                     {
-                        fail.Position = offset;
+                        file.Position = offset;
                         for (long done = 0; done < chunkLength; done += Chunk)
                         {
                             _control.Checkpoint();
                             var n = (int)Math.Min(Chunk, chunkLength - done);
-                            fail.ReadExactly(_check, 0, n);
+                            file.ReadExactly(_check, 0, n);
                             final.Fill(_buffer.AsSpan(0, n), offset + done);
                             if (!_check.AsSpan(0, n).SequenceEqual(_buffer.AsSpan(0, n)))
                                 throw new IOException("The read-back check failed: what was read is not what was written.");
@@ -581,12 +581,12 @@ public sealed class Shredder
             // Each range is held as (start, end) here, not (start, length), so the cuts below are
             // plain comparisons. Example: before (100, 50) starts as (100, 150); after (120, 10)
             // leaves (100, 120) and (130, 150), which go in as lengths 20 and 20.
-            var remaining = new List<(long Offset, long Length)> { (offset, offset + length) };
+            var remaining = new List<(long Start, long End)> { (offset, offset + length) };
             foreach (var (o, n) in after ?? [])
                 remaining = remaining.SelectMany(r => new[]
                 {
-                    (r.Offset, Math.Min(r.Length, o)),
-                    (Math.Max(r.Offset, o + n), r.Length)
+                    (r.Start, Math.Min(r.End, o)),
+                    (Math.Max(r.Start, o + n), r.End)
                 }).Where(r => r.Item1 < r.Item2).ToList();
             foreach (var (o, e) in remaining)
                 (_abandoned.TryGetValue(root, out var l) ? l : _abandoned[root] = []).Add((o, e - o, file));
@@ -630,34 +630,34 @@ public sealed class Shredder
             try
             {
                 Danger.CreateFolder(work);
-                var was = _abandoned.GetValueOrDefault(root) ?? [];
+                var abandoned = _abandoned.GetValueOrDefault(root) ?? [];
                 var lists = _lists.GetValueOrDefault(root) ?? [];
-                if (was.Count + lists.Count > 0)
+                if (abandoned.Count + lists.Count > 0)
                 {
                     _control.Progress.Phase = "Overwriting space that was freed with old data in it";
                     // Ranges count as covered by their starting offset, the same way NoteAbandoned
                     // and NoteLists look them up.
-                    var covered = Mop.Cover(root, work, was.Concat(lists).ToList(), Cluster(root), 2048);
+                    var covered = Mop.Cover(root, work, abandoned.Concat(lists).ToList(), Cluster(root), 2048);
                     NoteAbandoned(root, covered);
                     NoteLists(root, covered);
                 }
 
                 if (_tiny.GetValueOrDefault(root) > 0 && fs.Equals("NTFS", StringComparison.OrdinalIgnoreCase))
                 {
-                    var notes = Fmt.Count(_tiny[root], "very small file was", "very small files were") +
+                    var note = Fmt.Count(_tiny[root], "very small file was", "very small files were") +
                         " stored inside the file table on " + root.TrimEnd('\\') +
                         ", and overwritten there. Windows keeps a short journal of changes to the file table, which can hold a copy of a small file's contents until newer entries push it out.";
                     if (_options.CycleJournal)
                     {
                         _control.Progress.Phase = "Cycling the drive's journal";
                         var (made, wanted) = Journal.Cycle(work, root, _control);
-                        _report.Notes.Add(notes + $" Cinder pushed {made:N0} harmless entries through the journal to push the old ones out" + (made >= wanted
+                        _report.Notes.Add(note + $" Cinder pushed {made:N0} harmless entries through the journal to push the old ones out" + (made >= wanted
                             ? "."
                             : $", and stopped there because it was taking long; about {wanted:N0} would take the journal right round on a drive this size. The rest happens by itself as the drive is used."));
                     }
                     else
                     {
-                        _report.Notes.Add(notes + " Cycling the journal is switched off, so that was left to happen by itself as the drive is used.");
+                        _report.Notes.Add(note + " Cycling the journal is switched off, so that was left to happen by itself as the drive is used.");
                     }
                 }
             }
@@ -676,10 +676,10 @@ public sealed class Shredder
     }
 
     /// <summary>Says which removed folders' blocks of names were not overwritten.</summary>
-    private void NoteLists(string root, HashSet<long>? coveredNote)
+    private void NoteLists(string root, HashSet<long>? covered)
     {
-        if (!_lists.TryGetValue(root, out var abandoned)) return;
-        var left = abandoned.Where(r => coveredNote is null || !coveredNote.Contains(r.Offset))
+        if (!_lists.TryGetValue(root, out var blocks)) return;
+        var left = blocks.Where(r => covered is null || !covered.Contains(r.Offset))
             .Select(r => r.Folder).Distinct().Count();
         // Each volume's entry is removed once it is reported, so a later call does not report it
         // twice.
@@ -689,10 +689,10 @@ public sealed class Shredder
     }
 
     /// <summary>Says whether anything Cinder wrote over left an old copy somewhere it could not reach afterwards.</summary>
-    private void NoteAbandoned(string root, HashSet<long>? coveredNote)
+    private void NoteAbandoned(string root, HashSet<long>? covered)
     {
         if (!_abandoned.TryGetValue(root, out var abandoned)) return;
-        var left = abandoned.Where(r => coveredNote is null || !coveredNote.Contains(r.Offset))
+        var left = abandoned.Where(r => covered is null || !covered.Contains(r.Offset))
             .Select(r => r.File).Distinct().ToList();
         // Each volume's entry is removed once it is reported, so a later call does not report it
         // twice.
