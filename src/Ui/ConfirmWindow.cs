@@ -96,16 +96,16 @@ public sealed class ConfirmWindow : Window
         var paths = plan.Items.Where(i => i.Kind != ItemKind.LeftAlone).Select(i => originals != null && originals.TryGetValue(i.Path, out var o) ? o : i.Path).ToList();
         var fileHistoryButton = Kit.Ghost("Check File History");
         fileHistoryButton.Click += (_, _) => { other.Text = string.Join("\n", Elsewhere.FileHistory(paths)); other.Visibility = Visibility.Visible; };
-        var shadows = Kit.Ghost("Check shadow copies (asks for an administrator)");
-        shadows.Click += async (_, _) =>
+        var shadowCopiesButton = Kit.Ghost("Check shadow copies (asks for an administrator)");
+        shadowCopiesButton.Click += async (_, _) =>
         {
             // Disabled while the check runs on a worker thread so a second click cannot start an
             // overlapping one; the text is only set after the await, back on the UI thread.
-            shadows.IsEnabled = false;
+            shadowCopiesButton.IsEnabled = false;
             var result = await Task.Run(() => Elsewhere.ShadowCopies(paths));
             other.Text = string.Join("\n", result);
             other.Visibility = Visibility.Visible;
-            shadows.IsEnabled = true;
+            shadowCopiesButton.IsEnabled = true;
         };
 
         var methodPills = Kit.Pills(new[]
@@ -150,13 +150,13 @@ public sealed class ConfirmWindow : Window
         };
 
         var actions = new DockPanel { Margin = new Thickness(22, 12, 22, 18) };
-        var buttons = Kit.Line_(8, dryRun, cancel, go);
+        var buttons = Kit.Across(8, dryRun, cancel, go);
         DockPanel.SetDock(buttons, Dock.Right);
         actions.Children.Add(buttons);
         // An empty StackPanel fills the remaining dock space when no typing is needed, keeping the
         // buttons docked right.
         actions.Children.Add(needsTyping
-            ? Kit.Line_(8, Kit.T("Type SHRED to confirm:", 12.5, Kit.Fg, bold: true, wrap: false), typed)
+            ? Kit.Across(8, Kit.T("Type SHRED to confirm:", 12.5, Kit.Fg, bold: true, wrap: false), typed)
             : new StackPanel());
 
         // The content
@@ -170,7 +170,7 @@ public sealed class ConfirmWindow : Window
             Kit.Titled("Copies that may exist elsewhere", Kit.Stack(10,
                 Kit.T("Shredding destroys this copy. The same file may still exist somewhere else: in a backup; in a cloud service (OneDrive, Google Drive, Dropbox) and its bin or version history; in File History; in a Windows shadow copy or restore point; as an autosave or temporary copy made by the program that edited it; or as an attachment in an email. Its name can also remain in recent-file lists and in the drive's own change journal. Cinder cannot reach those places.",
                     12.5, Kit.Dim, wrap: true),
-                Kit.Line_(8, fileHistoryButton, shadows), other)));
+                Kit.Across(8, fileHistoryButton, shadowCopiesButton), other)));
 
         if (notes.Count > 0)
             column.Children.Add(Gap(Kit.Titled("Before you agree",

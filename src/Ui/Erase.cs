@@ -64,7 +64,7 @@ public sealed class RecyclePage : PageBase
 
             // A drive whose volume is no longer listed falls back to its root as the title and an
             // unknown kind.
-            var head = Kit.Line_(10, Kit.T(vol?.Display ?? group.Key, 16, bold: true),
+            var head = Kit.Across(10, Kit.T(vol?.Display ?? group.Key, 16, bold: true),
                 Kit.Chip(Drives.KindName(vol?.Kind ?? MediaKind.Unknown), vol != null && vol.Kind == MediaKind.Internal ? Kit.Good : Kit.Watch),
                 Kit.T(Fmt.Count(items.Count, "item", "items") + "  ·  " + Fmt.Size(items.Sum(i => i.Size)), 12.5, Kit.Dim));
             var c = Kit.Stack(12, head, tab);
@@ -116,7 +116,7 @@ public sealed class ErasePage : PageBase
     /// Read-back share in percent: 0 none, 2 a sample, 100 every sector; the value is kept between
     /// erasures while the page lives.
     /// </summary>
-    private int _verify = 2;
+    private int _verifyPercent = 2;
     private Method _method;
 
     public ErasePage()
@@ -163,7 +163,7 @@ public sealed class ErasePage : PageBase
             erase.Click += (_, _) => Erase(d);
 
             // Bus 7 picks the alternative glyph; every other bus uses the default one.
-            var head = Kit.Line_(10,
+            var head = Kit.Across(10,
                 Kit.Glyph(d.Bus == 7 ? "\uE88E" : "\uE7F1", 20, Kit.Accent), Kit.T(d.Name, 17, bold: true),
                 Kit.Chip(Drives.KindName(d.Kind), d.Kind == MediaKind.Internal ? Kit.Good : Kit.Watch),
                 Kit.T($"Disk {d.Number}", 12.5, Kit.Dim));
@@ -181,7 +181,7 @@ public sealed class ErasePage : PageBase
         var size = Fmt.Size(d.Size);
         var fs = WholeDrive.DefaultFileSystem(d.Size);
         var method = Kit.Pills(new[] { ("One pass, random data (recommended)", 0), ("One pass, zeros", 1), ("Three passes", 2) }, (int)_method, v => _method = (Method)v);
-        var verify = Kit.Pills(new[] { ("No read-back", 0), ("Read back a sample", 2), ("Read back every sector", 100) }, _verify, v => _verify = v);
+        var verify = Kit.Pills(new[] { ("No read-back", 0), ("Read back a sample", 2), ("Read back every sector", 100) }, _verifyPercent, v => _verifyPercent = v);
         // FAT32 is offered only up to 32 GiB (32 × 2^30 = 34,359,738,368 bytes); above that the
         // list starts at exFAT, and the preselected index 1 then points at NTFS unless the default
         // was FAT32.
@@ -202,7 +202,7 @@ public sealed class ErasePage : PageBase
             Kit.Titled("How", Kit.Stack(10,
                 method, Kit.T("Three passes is there for people whose policy demands it. It is no more secure than one pass on a modern drive.", 12, Kit.Faint, wrap:true),
                 verify,
-                Kit.Line_(10, Kit.T("Format as", 13), formats, Kit.T("New label (optional)", 13), labelBox))));
+                Kit.Across(10, Kit.T("Format as", 13), formats, Kit.T("New label (optional)", 13), labelBox))));
         // With a label the user may type either the label or the size; without one only the size
         // is accepted, so an unlabelled drive still needs a typed confirmation.
         var accepted = Dlg.Ask(this, "Cinder: erase a whole drive", $"Erase everything on {d.Name} ({size})?", body, "Erase the whole drive",
@@ -213,7 +213,7 @@ public sealed class ErasePage : PageBase
         var request = new EraseRequest
         {
             Disk = d.Number, Model = d.Model, Serial = d.Serial, Size = d.Size,
-            Method = _method, VerifyPercent = _verify, FileSystem = fs, Label = labelBox.Text.Trim(),
+            Method = _method, VerifyPercent = _verifyPercent, FileSystem = fs, Label = labelBox.Text.Trim(),
             StopEvent = @"Local\Cinder-stop-" + Guid.NewGuid().ToString("N"),
         };
         request.Model = d.Model;

@@ -36,7 +36,7 @@ public sealed class FreeSpacePage : PageBase
             var why = Demo.On ? null : Guard.WhyNotVolume(v);
             var wipe = new Button { Content = "Wipe the free space of " + v.Letter + "…", IsEnabled = App.Running == null && why == null };
             wipe.Click += (_, _) => Wipe(v);
-            var buttons = Kit.Line_(8, wipe);
+            var buttons = Kit.Across(8, wipe);
             // Only a drive that accepts TRIM is offered it.
             if (v.Trim == true)
             {
@@ -46,7 +46,7 @@ public sealed class FreeSpacePage : PageBase
                 buttons.Children.Add(trim);
             }
 
-            var head = Kit.Line_(10, Kit.Glyph("\uEDA2", 20, Kit.Accent), Kit.T(v.Display, 16, bold: true),
+            var head = Kit.Across(10, Kit.Glyph("\uEDA2", 20, Kit.Accent), Kit.T(v.Display, 16, bold: true),
                 Kit.Chip(Drives.KindName(v.Kind), v.Kind == MediaKind.Internal ? Kit.Good : Kit.Watch),
                 Kit.T($"{Fmt.Size(v.Free)} free of {Fmt.Size(v.Size)}  ·  {v.FileSystem}", 12.5, Kit.Dim));
             var c = Kit.Stack(12, head, Kit.T(Advice(v.Kind), 12.5, Kit.Dim, wrap: true));

@@ -23,7 +23,7 @@ public sealed class JobBar : UserControl
         };
         _cancel.Click += (_, _) => { App.Running?.Control.Cancel(); Refresh(); };
 
-        var buttons = Kit.Line_(8, _left, _pause, _cancel);
+        var buttons = Kit.Across(8, _left, _pause, _cancel);
         buttons.Margin = new Thickness(16, 0, 0, 0);
         var text = new DockPanel();
         DockPanel.SetDock(buttons, Dock.Right);

@@ -59,17 +59,15 @@ public static class Kit
     public static void Apply(bool dark)
     {
         IsDark = dark;
-        // The deconstruction names the dark colour dark_ because dark is already the method's
-        // parameter.
-        foreach (var (key, brush, dark_, light) in Palette)
+        foreach (var (key, brush, darkHex, lightHex) in Palette)
         {
-            var color = (Color)ColorConverter.ConvertFromString(dark ? dark_ : light);
+            var color = (Color)ColorConverter.ConvertFromString(dark ? darkHex : lightHex);
             // Only the named brushes are recoloured in place; null entries exist just as
             // application resources.
             if (brush is not null) brush.Color = color;
             // Resources get a new frozen brush per key, so lookups by key see the change; when no
             // Application exists yet, only the named brushes change.
-            if (Application.Current is not null) Application.Current.Resources[key] = B(color);
+            if (Application.Current is not null) Application.Current.Resources[key] = Frozen(color);
         }
         // Raised after every brush and resource is updated, so handlers always read the finished
         // palette.
@@ -99,14 +97,14 @@ public static class Kit
     /// <summary>
     /// Frozen, so the brush cannot change afterwards, unlike the shared named brushes.
     /// </summary>
-    private static SolidColorBrush B(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
+    private static SolidColorBrush Frozen(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
 
     /// <summary>
     /// Takes the colour the brush holds at call time, so the result keeps that colour after a theme
     /// switch; for example a of 38 is about 15% opacity.
     /// </summary>
     public static SolidColorBrush Alpha(SolidColorBrush b, byte a) =>
-        B(Color.FromArgb(a, b.Color.R, b.Color.G, b.Color.B));
+        Frozen(Color.FromArgb(a, b.Color.R, b.Color.G, b.Color.B));
 
     // ----- a label -----
 
@@ -182,7 +180,7 @@ public static class Kit
     /// Every child gets the gap on its right, including the last one, and any margin it had is
     /// replaced.
     /// </summary>
-    public static StackPanel Line_(double gap, params UIElement[] kids)
+    public static StackPanel Across(double gap, params UIElement[] kids)
     {
         var s = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var k in kids)

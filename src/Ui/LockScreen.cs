@@ -66,12 +66,12 @@ public sealed class LockScreen : UserControl
 
         var name = Kit.T("Cinder", 19, bold: true);
         name.Margin = new Thickness(11, 0, 0, 0);
-        var brand = Kit.Line_(0, MainWindow.Logo(30), name);
+        var brand = Kit.Across(0, MainWindow.Logo(30), name);
         brand.Margin = new Thickness(0, 0, 0, 22);
         var stack = Kit.Stack(14,
                         brand,
                         _title, _message,
-                        Kit.Line_(10, Kit.Search(_key, "MINT-XXXXX-XXXXX-XXXXX-XXXXX-XXXXX", 330), _activate, _buy),
+                        Kit.Across(10, Kit.Search(_key, "MINT-XXXXX-XXXXX-XXXXX-XXXXX-XXXXX", 330), _activate, _buy),
                         _note, _export,
                         Kit.T("Your settings, schedules and erasure log are kept, and are usable again as soon "
                             + "as a licence is active. Scheduled wipes have stopped. If a free-space wipe was "

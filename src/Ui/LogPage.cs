@@ -32,7 +32,7 @@ public sealed class LogPage : PageBase
         _note.Visibility = Visibility.Collapsed;
 
         Content = Kit.Stack(14, Kit.Tiles(_count, _bytes, _problems),
-            Kit.Line_(10, export, _note),
+            Kit.Across(10, export, _note),
             Kit.Card(_list));
 
         // The handler is attached for the page's lifetime but only redraws while the page is on
@@ -46,7 +46,7 @@ public sealed class LogPage : PageBase
     {
         var rows = Demo.On ? Demo.Log() : App.Data.Log();
         // Read on every rebuild so the notice reflects the current Settings switch.
-        var names = App.Data.LoadSettings().LogNames;
+        var logNames = App.Data.LoadSettings().LogNames;
 
         _count.Set(rows.Count.ToString("N0"));
         _bytes.Set(Fmt.Size(rows.Sum(r => r.Bytes)));
@@ -55,7 +55,7 @@ public sealed class LogPage : PageBase
         _problems.Set(rows.Count(r => r.Failures.Count > 0).ToString("N0"), color: rows.Any(r => r.Failures.Count > 0) ? Kit.Watch : null);
 
         _list.Children.Clear();
-        _list.Children.Add(Kit.T(names
+        _list.Children.Add(Kit.T(logNames
             ? "File names are being recorded (you switched that on in Settings)."
             : "File names are not recorded: a list of what you destroyed would itself be sensitive. Settings has a switch for it.", 12, Kit.Faint, wrap: true));
 
@@ -63,7 +63,7 @@ public sealed class LogPage : PageBase
 
         foreach (var row in rows)
         {
-            var head = Kit.Line_(8, Kit.T(row.Kind, 13.5, bold: true), Kit.T(Fmt.When(row.Ts), 12.5, Kit.Dim));
+            var head = Kit.Across(8, Kit.T(row.Kind, 13.5, bold: true), Kit.T(Fmt.When(row.Ts), 12.5, Kit.Dim));
             if (row.Scheduled) head.Children.Add(Kit.Chip("Scheduled", Kit.Blue));
             if (row.Failures.Count > 0) head.Children.Add(Kit.Chip("Problems", Kit.Watch));
 

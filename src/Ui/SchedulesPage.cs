@@ -68,10 +68,10 @@ public sealed class SchedulesPage : PageBase
         var add = new Button { Content = "Add schedule" };
         add.Click += (_, _) =>
         {
-            var i = _drive.SelectedItem as ComboBoxItem;
+            var item = _drive.SelectedItem as ComboBoxItem;
             // With no drive listed or selected there is nothing to schedule, so the click does
             // nothing.
-            if (i?.Tag is not string root) return;
+            if (item?.Tag is not string root) return;
             App.Data.AddSchedule(new Schedule { Kind = _kind == 0 ? "freespace" : "recycle", Drive = root, EveryDays = _every });
             Rebuild();
         };
@@ -85,7 +85,7 @@ public sealed class SchedulesPage : PageBase
 
             Kit.Titled("Add a schedule", Kit.Stack(12,
                 kind,
-                Kit.Line_(10, Kit.T("Drive", 13), _drive),
+                Kit.Across(10, Kit.T("Drive", 13), _drive),
                 every,
                 add,
                 Kit.T("A free-space wipe on an SSD wears the drive a little each time, and Windows already TRIMs SSDs by itself. A schedule makes most sense for hard disks.", 12, Kit.Faint, wrap: true))));
@@ -142,10 +142,10 @@ public sealed class SchedulesPage : PageBase
             var remove = Kit.Ghost("Remove");
             remove.Click += (_, _) => { App.Data.DeleteSchedule(s.Id); Rebuild(); };
 
-            var top = Kit.Line_(10, on, remove);
+            var buttons = Kit.Across(10, on, remove);
             var card = new DockPanel { Margin = new Thickness(0, 4, 0, 8) };
-            DockPanel.SetDock(top, Dock.Right);
-            card.Children.Add(top);
+            DockPanel.SetDock(buttons, Dock.Right);
+            card.Children.Add(buttons);
             card.Children.Add(Kit.Stack(2,
                 Kit.T(what + ", " + every, 13.5, bold: true),
                 Kit.T((s.LastRun > 0 ? "Last ran " + Fmt.When(s.LastRun) + ": " + s.LastResult : "Has not run yet.")

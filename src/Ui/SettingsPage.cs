@@ -146,7 +146,7 @@ public sealed class SettingsPage : PageBase
                 }
                 value = box.Text.Trim();
             };
-            return Kit.Line_(8, Kit.T(before, 13), box, Kit.T(after, 13, Kit.Dim));
+            return Kit.Across(8, Kit.T(before, 13), box, Kit.T(after, 13, Kit.Dim));
         }
     }
 

@@ -35,9 +35,9 @@ public sealed class ShredPage : PageBase
         _go.Click += (_, _) => Shred();
 
         var drop = Kit.Card(Kit.Stack(10,
-            Kit.Line_(10, Kit.Glyph("\uE896", 22, Kit.Accent), Kit.T("Drop files and folders here, or choose them", 15, bold: true)),
+            Kit.Across(10, Kit.Glyph("\uE896", 22, Kit.Accent), Kit.T("Drop files and folders here, or choose them", 15, bold: true)),
             Kit.T("Deleting a file only forgets where it was; its contents stay on the drive until something happens to overwrite them. Shredding overwrites the contents first, renames the file so its name is gone too, and then removes it. You see exactly what will be destroyed before anything happens.", 13, Kit.Dim, wrap: true),
-            Kit.Line_(8, files, folders, clear)), 16);
+            Kit.Across(8, files, folders, clear)), 16);
 
         Content = Kit.Stack(14, drop, Kit.Titled("To shred", _list), _go);
 

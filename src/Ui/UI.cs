@@ -75,7 +75,7 @@ public static class ReportWindow
         // IsCancel lets Escape close the sheet as well as the button.
         close.IsCancel = true;
 
-        var buttons = Kit.Line_(8, print, save, close);
+        var buttons = Kit.Across(8, print, save, close);
         buttons.HorizontalAlignment = HorizontalAlignment.Right;
         buttons.Margin = new Thickness(22, 12, 14, 18);
 

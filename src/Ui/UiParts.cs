@@ -67,11 +67,11 @@ public sealed class Table : Grid
         if (rows.Count == 0)
         {
             RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var empty_ = T(empty, 12.5, Faint, wrap: true);
-            empty_.Margin = new Thickness(0, 10, 0, 4);
-            SetRow(empty_, 1);
-            SetColumnSpan(empty_, _cols.Length);
-            Children.Add(empty_);
+            var emptyNote = T(empty, 12.5, Faint, wrap: true);
+            emptyNote.Margin = new Thickness(0, 10, 0, 4);
+            SetRow(emptyNote, 1);
+            SetColumnSpan(emptyNote, _cols.Length);
+            Children.Add(emptyNote);
             return;
         }
 
