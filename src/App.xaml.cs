@@ -363,7 +363,7 @@ public partial class App : Application
                 Method = settings.Method, Verify = settings.Verify,
                 CycleJournal = settings.CycleJournal,
             }, control)
-            { WorkName = "$RCINDER-", NamePrefix = "$R" };
+            { WorkName = RecycleBin.WorkName, NamePrefix = "$R" };
             return shredder.Run(plan);
         }, report =>
         {

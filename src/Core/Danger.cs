@@ -28,7 +28,7 @@ public static class Danger
         // Read and write, shared with nobody, written straight through, and a
         // link is opened as itself rather than followed.
         SafeFileHandle h = CreateFileW(Native.Long(path) + (stream is null ? "" : ":" + stream),
-            0xC0000000u, 0u, 0, 3, 0x80000000u | FILE_FLAG_OPEN_REPARSE_POINT, 0);
+            GENERIC_READ | GENERIC_WRITE, 0u, 0, OPEN_EXISTING, FILE_FLAG_WRITE_THROUGH | FILE_FLAG_OPEN_REPARSE_POINT, 0);
         if (h.IsInvalid) throw Native.Error("Opening the file");
 
         // Recheck the handle that is actually kept, in case the file changed in between.
@@ -47,7 +47,8 @@ public static class Danger
         Guard.Demand(path);
         // Attributes only, shared with everyone; backup semantics so a folder can be
         // opened too, and a link is opened as itself.
-        SafeFileHandle h = CreateFileW(Native.Long(path), 0x00000180u, 7u, 0, 3, 0x02200000u, 0);
+        SafeFileHandle h = CreateFileW(Native.Long(path), 0x00000180u, ShareFlags.All, 0, OPEN_EXISTING,
+            FILE_FLAG_BACKUP_SEMANTICS | FILE_FLAG_OPEN_REPARSE_POINT, 0);
         if (h.IsInvalid) throw Native.Error("Opening to change attributes");
         return h;
     }
@@ -96,10 +97,10 @@ public static class Danger
     {
         Guard.Demand(path);
         uint flags = 0x80u | (deleteOnClose ? 0x04000000u : 0)
-                                     | (unbuffered ? 0x20000000u | 0x80000000u : 0);
+                                     | (unbuffered ? FILE_FLAG_NO_BUFFERING | FILE_FLAG_WRITE_THROUGH : 0);
         // CREATE_NEW fails if the name exists, so an existing file is never taken over as a work
         // file.
-        SafeFileHandle h = CreateFileW(Native.Long(path), 0xC0000000u, 5u, 0, CREATE_NEW, flags, 0);
+        SafeFileHandle h = CreateFileW(Native.Long(path), GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_DELETE, 0, CREATE_NEW, flags, 0);
         if (h.IsInvalid) throw Native.Error("Creating a work file");
         return h;
     }
@@ -121,7 +122,7 @@ public static class Danger
             _approvedFolder = folder;
         }
         // Delete-on-close removes the file as soon as the handle is disposed just below.
-        SafeFileHandle h = CreateFileW(Native.Long(folder) + @"\" + name, 0x40000000u, 0u, 0,
+        SafeFileHandle h = CreateFileW(Native.Long(folder) + @"\" + name, GENERIC_WRITE, 0u, 0,
             CREATE_NEW, 0x00000080u | 0x04000000u, 0);
         if (h.IsInvalid) throw Native.Error("Creating a work file");
         h.Dispose();

@@ -233,7 +233,7 @@ public static class Guard
         if (Sandbox.Asked && !Sandbox.Active) return Sandbox.Problem ?? "The sandbox that was asked for is not in force.";
         // Its free space belongs to the server, and a drive letter mapped to a
         // computer that has gone offline answers as if it were full rather than gone.
-        if (v.DriveType == 4 || v.Kind == MediaKind.Network)
+        if (v.DriveType == Native.DRIVE_REMOTE || v.Kind == MediaKind.Network)
             return "It is a network drive. Its free space belongs to another computer.";
         if (v.DriveType is not (2 or 3)) return "It is not a disk drive.";
         if (Sandbox.Active)

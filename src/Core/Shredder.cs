@@ -55,9 +55,6 @@ public sealed class Shredder
 
     private static readonly long Epoch = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc();
 
-    // FSCTL_SET_COMPRESSION
-    private const uint SetCompression = 0x9C040;
-
     /// <summary>Carries out the plan item by item and reports what happened to each.</summary>
     public ShredReport Run(Plan plan)
     {
@@ -331,7 +328,8 @@ public sealed class Shredder
             {
                 // The name block is read while the folder still exists. Once it is removed, these
                 // ranges go to _lists for the final pass.
-                using var index = Native.CreateFileW(Native.Long(dir) + ":$I30:$INDEX_ALLOCATION", 0x80, 7, IntPtr.Zero, 3, 0x02200000, IntPtr.Zero);
+                using var index = Native.CreateFileW(Native.Long(dir) + ":$I30:$INDEX_ALLOCATION", 0x80, Native.ShareFlags.All, IntPtr.Zero,
+                    Native.OPEN_EXISTING, Native.FILE_FLAG_BACKUP_SEMANTICS | Native.FILE_FLAG_OPEN_REPARSE_POINT, IntPtr.Zero);
                 if (!index.IsInvalid && Native.Extents(index) is { } extents) _index[dir] = extents;
             }
             catch { }
@@ -443,8 +441,8 @@ public sealed class Shredder
             // extents are what is left of the file, which the pass below then erases.
             if ((attr & (uint)FileAttributes.Compressed) != 0)
             {
-                ushort none = 0;
-                if (!Native.DeviceIoControl(handle, SetCompression, ref none, sizeof(ushort),
+                ushort none = Native.CompressionNone;
+                if (!Native.DeviceIoControl(handle, Native.FSCTL_SET_COMPRESSION, ref none, sizeof(ushort),
                         IntPtr.Zero, 0, out _, IntPtr.Zero))
                     throw Native.Error("Uncompressing the file");
                 file.Flush(flushToDisk: true);

@@ -102,7 +102,7 @@ public sealed class RecyclePage : PageBase
                 var parent = originals.Keys.FirstOrDefault(k => item.Path.StartsWith(k + "\\", StringComparison.OrdinalIgnoreCase));
                 if (parent != null) originals[item.Path] = originals[parent] + item.Path[parent.Length..];
             }
-        ShredPage.Run(this, plan, "Shred", "Shredding the Recycle Bin", originals, "$RCINDER-", Rebuild);
+        ShredPage.Run(this, plan, "Shred", "Shredding the Recycle Bin", originals, RecycleBin.WorkName, Rebuild);
     }
 }
 
