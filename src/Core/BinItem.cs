@@ -1,5 +1,3 @@
-using Microsoft.Win32.SafeHandles;
-
 namespace Cinder.Core;
 
 /// <summary>An item in the Recycle Bin.</summary>
@@ -10,8 +8,6 @@ public sealed class BinItem
     public string Info { get; set; } = "";
     public string Original { get; set; } = "";
     public long Size { get; set; }
-    /// <summary>
-    /// Deleted and Size hold the raw values as read; no unit is applied here.
-    /// </summary>
+    /// <summary>When it was deleted, in seconds since 1970 (UTC).</summary>
     public long Deleted { get; set; }
 }

@@ -31,7 +31,6 @@ public static class Danger
             GENERIC_READ | GENERIC_WRITE, 0u, 0, OPEN_EXISTING, FILE_FLAG_WRITE_THROUGH | FILE_FLAG_OPEN_REPARSE_POINT, 0);
         if (h.IsInvalid) throw Native.Error("Opening the file");
 
-        // Recheck the handle that is actually kept, in case the file changed in between.
         (uint keptAttr, uint keptTag) = AttributesAndTag(h);
         // The same test again on the kept handle: the path could have been swapped for a link
         // between the two opens.

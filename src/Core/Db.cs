@@ -263,7 +263,7 @@ public static class Logbook
         var row = new LogRow
         {
             Kind = "Free space", Scheduled = scheduled, Items = r.TableFiles, Bytes = r.BytesWritten,
-            Method = $"One pass of random data", DriveType = r.Root.TrimEnd('\\') + " " + Drives.KindName(r.Kind),
+            Method = "One pass of random data", DriveType = r.Root.TrimEnd('\\') + " " + Drives.KindName(r.Kind),
             Result = (r.Ok ? "Completed. " : r.Cancelled ? "Cancelled. " : "Failed. ") + r.Message +
                      (r.CleanedUp ? "" : " Temporary files were left behind."),
             Failures = r.Ok ? new() : new List<string> { r.Message },
@@ -275,7 +275,7 @@ public static class Logbook
 
     public static LogRow Trim(Db db, VolumeInfo v, HelperReply reply)
     {
-        var row = new LogRow { Kind = "TRIM", DriveType = v.Letter + " " + Drives.KindName(v.Kind), Method = "Windows TRIM (retrim)" ,
+        var row = new LogRow { Kind = "TRIM", DriveType = v.Letter + " " + Drives.KindName(v.Kind), Method = "Windows TRIM (retrim)",
             Result = (reply.Ok ? "Completed. " : "Failed. ") + reply.Message, Failures = reply.Ok ? new() : new List<string> { reply.Message } };
         row.Id = db.AddLog(row);
         return row;

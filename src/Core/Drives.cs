@@ -31,7 +31,7 @@ public sealed class DiskInfo
     /// </summary>
     public string Name => (Vendor + " " + Model).Trim() is var n && n.Length > 0 ? n : $"Disk {Number}";
     /// <summary>
-    /// Bus numbers 7, 12 and 13 count as external, per the inline labels.
+    /// Drives on a USB (7), SD (12) or MMC (13) bus count as external.
     /// </summary>
     public bool External => Bus is 7 /* USB */ or 12 /* SD */ or 13 /* MMC */;
 }
@@ -159,7 +159,7 @@ public static class Drives
         try
         {
             using var fs = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\FileSystem");
-            noTrim = fs?.GetValue("DisableDeleteNotification") is int x && x == 1;
+            noTrim = fs?.GetValue("DisableDeleteNotification") is 1;
         }
         catch { }
 

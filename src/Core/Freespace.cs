@@ -99,7 +99,6 @@ public static class FreeSpace
             p.StartedTick = Environment.TickCount64;
             mem = (byte*)NativeMemory.AlignedAlloc(Chunk, 4096);
             using var pattern = Pattern.Random();
-            nint memory = (nint)mem;
             // Large files, not a hundred thousand tiny ones: making files is slow
             // on NTFS, so a tiny file size would make the whole wipe impractical.
             long piece = Math.Clamp(p.BytesTotal / 16 / Chunk * Chunk, 64L * 1024 * 1024, FilePiece);
@@ -107,7 +106,7 @@ public static class FreeSpace
             int index = 0;
             void FillToTheEnd()
             {
-                byte* buf = (byte*)memory;
+                byte* buf = mem;
                 while (true)
                 {
                     if (!control.Checkpoint()) { report.Cancelled = true; return; }
@@ -199,9 +198,7 @@ public static class FreeSpace
                     {
                         // If the map can no longer be read, the check drops back to the blind
                         // count.
-                        var now = Native.StillFree(bitmapHandle, freeNow);
-                        if (now == null) freeNow = null;
-                        else freeNow = now;
+                        freeNow = Native.StillFree(bitmapHandle, freeNow);
                     }
                 }
                 // Whatever is still free is written over directly, and what that covered
@@ -367,7 +364,6 @@ public static class FreeSpace
     private static bool IsOurs(string dir, bool known)
     {
         var name = Path.GetFileName(dir);
-        // An unrecorded folder must also hold the note before anything in it is deleted.
         if (!name.StartsWith(Stem) || !name.EndsWith(".tmp") || !Directory.Exists(dir)) return false;
         // A folder recorded in the database needs no further proof; any other must hold the note.
         return known || File.Exists(Path.Combine(dir, Note));

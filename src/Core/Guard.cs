@@ -186,8 +186,8 @@ public static class Guard
                 // A shared bin is accepted only when the volume reports a FAT or exFAT file
                 // system, matching RecycleBin.Folder.
                 bool shared = parts.Length >= 2 && IsBinItem(parts[1])
-                    && (Native.VolumeFacts(volume + @"\").Item2.StartsWith("FAT", StringComparison.OrdinalIgnoreCase)
-                        || Native.VolumeFacts(volume + @"\").Item2.Equals("exFAT", StringComparison.OrdinalIgnoreCase));
+                    && (Native.VolumeFacts(volume + @"\").FileSystem.StartsWith("FAT", StringComparison.OrdinalIgnoreCase)
+                        || Native.VolumeFacts(volume + @"\").FileSystem.Equals("exFAT", StringComparison.OrdinalIgnoreCase));
                 if (!own && !shared)
                     return "It is part of the Recycle Bin's own folder. Use Recycle Bin in Cinder to shred what is in the bin.";
             }

@@ -79,7 +79,7 @@ public static class Sandbox
             {
                 // A whole-volume sandbox must sit only on virtual disks (bus type 15); any other
                 // disk, or none found, rejects it.
-                List<DiskInfo> owned = Drives.DisksOf(real.EndsWith('\\') ? real : real + '\\')
+                List<DiskInfo?> owned = Drives.DisksOf(real.EndsWith('\\') ? real : real + '\\')
                     .Select(Drives.Disk).ToList();
                 // A null disk entry also fails the check, since null's Bus is never 15.
                 if (owned.Count == 0 || owned.Any(d => d?.Bus != 15))

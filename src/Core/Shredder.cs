@@ -322,7 +322,6 @@ public sealed class Shredder
             catch { }
             _listing[dir] = listing;
 
-            // Where the folder's block of names lies, read while the folder is still there.
             // Read attributes only, shared all ways, open existing, backup semantics, no reparse.
             try
             {
@@ -606,7 +605,7 @@ public sealed class Shredder
         foreach (var root in _abandoned.Keys.Concat(_lists.Keys).Concat(_tiny.Keys).Concat(_emptied.Keys.Select(Native.VolumeRoot)).Distinct(StringComparer.OrdinalIgnoreCase).ToList())
         {
             var fs = Native.VolumeFacts(root).FileSystem;
-            var fat = fs.StartsWith("FAT", StringComparison.OrdinalIgnoreCase) || fs.Equals("exFAT", StringComparison.OrdinalIgnoreCase);
+            var fat = IsFat(fs);
 
             // The work folder goes in the shallowest surviving folder that held something
             // destroyed on this volume.
@@ -624,7 +623,7 @@ public sealed class Shredder
                 continue;
             }
 
-            var work = Path.Combine(folder, WorkName + Shredder.RandomName(8));
+            var work = Path.Combine(folder, WorkName + RandomName(8));
             try
             {
                 Danger.CreateFolder(work);
@@ -713,7 +712,7 @@ public sealed class Shredder
         {
             for (var i = 0; i < count; i++)
             {
-                var name = Path.Combine(dir, NamePrefix + Shredder.RandomName(mixed
+                var name = Path.Combine(dir, NamePrefix + RandomName(mixed
                     ? RandomNumberGenerator.GetInt32(8, Math.Max(9, Math.Min(60, length))) : length));
                 try { Danger.CreateOwn(name, false, false).Dispose(); }
                 catch (Win32Exception e) when (e.NativeErrorCode is 80 or 183) { continue; }
@@ -734,15 +733,13 @@ public sealed class Shredder
     /// </summary>
     private void ScrubDying(string dir, string root)
     {
-        switch (IsFat(Native.VolumeFacts(root).FileSystem))
+        if (IsFat(Native.VolumeFacts(root).FileSystem))
         {
-        case true:
             // The folder gets twelve throwaway names per removed entry, plus 16, capped at 4,000.
             // Example: 3 removed entries give 52.
             try { Throwaway(dir, Math.Clamp(_emptied.GetValueOrDefault(dir) * 12 + 16, 16, 4000)); }
             catch (GuardException) { throw; }
             catch (Exception e) { Log.Write("Folder scrub: " + e.Message); }
-            break;
         }
     }
 
@@ -750,13 +747,11 @@ public sealed class Shredder
     {
         // On FAT and exFAT the entries of removed items linger in the folder that held
         // them: fill it with throwaway names to write over them.
-        switch (fat)
+        if (fat)
         {
-        case true:
             // The same sizing as ScrubDying, but based on the remembered names, which stop being
             // counted at 2,000.
-            Throwaway(dir, Math.Clamp(names.Count * 12 + 16, 16, 4000), mixed: false);
-            break;
+            Throwaway(dir, Math.Clamp(names.Count * 12 + 16, 16, 4000));
         }
     }
 }
