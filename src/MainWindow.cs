@@ -1,32 +1,17 @@
 using System;
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
 
-//Cinder.cs
 namespace Cinder;
 
 /// <summary>
@@ -60,7 +45,7 @@ public sealed class MainWindow : Window
         _fill = new Border { Padding = new Thickness(26, 0, 26, 16) };
         _title = Ui.Kit.T("", 22, bold: true);
         _where = Ui.Kit.T("", 12.5, Ui.Kit.Dim);
-        _status = Ui.Kit.T("", 12, Ui.Kit.Dim, false, true);
+        _status = Ui.Kit.T("", 12, Ui.Kit.Dim, wrap: true);
         _statusDot = Ui.Kit.Dot(Ui.Kit.Grey);
         _licence = Ui.Kit.T("", 12, Ui.Kit.Dim, bold: true);
         _jobBar = new Ui.JobBar();

@@ -14,7 +14,7 @@ using Cinder.Core;
 /// </summary>
 public sealed class ConfirmWindow : Window
 {
-    public Core.ShredOptions Options { get; } = new();
+    public ShredOptions Options { get; } = new();
 
     public ConfirmWindow(Plan plan, Settings settings, string kind,
         Dictionary<string, string>? originals = null)
@@ -113,7 +113,7 @@ public sealed class ConfirmWindow : Window
             ("One pass, random data (recommended)", 0),
             ("One pass, zeros", 1),
             ("Three passes", 2),
-        }, (int)Options.Method, v => Options.Method = (Core.Method)v);
+        }, (int)Options.Method, v => Options.Method = (Method)v);
 
         var verify = Kit.Check("Read everything back afterwards to check it (takes about twice as long)");
         verify.IsChecked = Options.Verify;
@@ -165,7 +165,7 @@ public sealed class ConfirmWindow : Window
             Kit.T("This cannot be undone. There is no Recycle Bin and no way back.", 13.5, Kit.Bad, bold: true, wrap: true),
             Kit.Titled("What this achieves on your drives", Kit.Stack(10,
                 Dlg.DriveAdvice(plan.Volumes, Drives.FileAdvice),
-                Kit.T(Pattern.Name(Core.Method.ThreePass) + " is offered for people whose policy asks for it. It is no more secure than one pass on any modern drive; it only takes three times as long.",
+                Kit.T(Pattern.Name(Method.ThreePass) + " is offered for people whose policy asks for it. It is no more secure than one pass on any modern drive; it only takes three times as long.",
                     12, Kit.Faint, wrap: true))),
             Kit.Titled("Copies that may exist elsewhere", Kit.Stack(10,
                 Kit.T("Shredding destroys this copy. The same file may still exist somewhere else: in a backup; in a cloud service (OneDrive, Google Drive, Dropbox) and its bin or version history; in File History; in a Windows shadow copy or restore point; as an autosave or temporary copy made by the program that edited it; or as an attachment in an email. Its name can also remain in recent-file lists and in the drive's own change journal. Cinder cannot reach those places.",
@@ -236,7 +236,7 @@ public static class ResultWindow
     }
 
     /// <summary>A shred result, in plain words.</summary>
-    public static Window ForShred(Window owner, Core.ShredReport r, Dictionary<string, string>? originals)
+    public static Window ForShred(Window owner, ShredReport r, Dictionary<string, string>? originals)
     {
         // The mark uses a single space before "(was:", narrower than the three spaces used in the
         // confirmation list.
@@ -271,7 +271,7 @@ public static class ResultWindow
             color = r.Failed > 0 || r.LeftInFreeSpace.Count > 0 ? Kit.Watch : r.Cancelled ? Kit.Fg : Kit.Good;
             // Seconds are rounded to whole seconds before formatting, so the "g" form shows no
             // fractional part.
-            notes.Insert(0, $"{Core.Fmt.Size(r.BytesOverwritten)} overwritten with {Pattern.Name(r.Method).ToLowerInvariant()}" +
+            notes.Insert(0, $"{Fmt.Size(r.BytesOverwritten)} overwritten with {Pattern.Name(r.Method).ToLowerInvariant()}" +
                 $"{(r.Verified ? ", and read back to check" : "")}, in {TimeSpan.FromSeconds(Math.Round(r.Seconds)):g}. " +
                 "What was destroyed here may still exist in backups, cloud services, File History or shadow copies.");
         }

@@ -162,7 +162,7 @@ public sealed class ErasePage : PageBase
             erase.HorizontalAlignment = HorizontalAlignment.Left;
             erase.Click += (_, _) => Erase(d);
 
-            // Bus 7 picks the alternative glyph; every other bus uses the default one.
+            // A USB drive (bus 7) gets a glyph of its own; every other bus uses the default one.
             var head = Kit.Across(10,
                 Kit.Glyph(d.Bus == 7 ? "\uE88E" : "\uE7F1", 20, Kit.Accent), Kit.T(d.Name, 17, bold: true),
                 Kit.Chip(Drives.KindName(d.Kind), d.Kind == MediaKind.Internal ? Kit.Good : Kit.Watch),
@@ -216,7 +216,6 @@ public sealed class ErasePage : PageBase
             Method = _method, VerifyPercent = _verifyPercent, FileSystem = fs, Label = labelBox.Text.Trim(),
             StopEvent = @"Local\Cinder-stop-" + Guid.NewGuid().ToString("N"),
         };
-        request.Model = d.Model;
         App.StartJob("Erasing " + d.Name, canPause:false, control =>
         {
             // The event is created here, before the helper starts, under a fresh per-run name in

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Threading;
 using static Cinder.Ui.Kit;
 
 namespace Cinder.Ui;
