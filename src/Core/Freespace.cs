@@ -67,9 +67,9 @@ public static class FreeSpace
             // leaves a record for Recover to sweep.
             db.AddPending(dir);
             Danger.CreateFolder(dir);
-            using (var c = Native.CreateFileW(Native.Long(dir), Native.Generic.Read | Native.Generic.Write,
-                       Native.ShareFlags.All, IntPtr.Zero, Native.OpenFlags.OpenExisting,
-                       Native.Attr.BackupSemantics, IntPtr.Zero))
+            using (var c = Native.CreateFileW(Native.Long(dir), Native.GENERIC_READ | Native.GENERIC_WRITE,
+                       Native.ShareFlags.All, IntPtr.Zero, Native.OPEN_EXISTING,
+                       Native.FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero))
             {
                 // Compression is switched off on the folder so the random data is written at full
                 // size and actually fills clusters.
@@ -264,7 +264,7 @@ public static class FreeSpace
         long Table()
         {
             using var h = Native.CreateFileW(Native.Long(dir), 0, Native.ShareFlags.All, IntPtr.Zero,
-                Native.OpenFlags.OpenExisting, Native.Attr.BackupSemantics, IntPtr.Zero);
+                Native.OPEN_EXISTING, Native.FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
             byte[] buf = new byte[128];
             return !h.IsInvalid && Native.DeviceIoControl(h, FsctlGetNtfsVolumeData, null, 0, buf, buf.Length, out int n, IntPtr.Zero) && n >= 0x40
                 ? BitConverter.ToInt64(buf, 56) : -1;

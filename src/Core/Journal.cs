@@ -46,8 +46,8 @@ public static class Journal
     /// <summary>The journal's size plus its trim step in bytes, or null when it cannot be read.</summary>
     private static long? Size(string root)
     {
-        using var volume = Native.CreateFileW(Native.VolumePath(root), Native.Generic.Read, Native.ShareFlags.All,
-            IntPtr.Zero, Native.OpenFlags.OpenExisting, 0, IntPtr.Zero);
+        using var volume = Native.CreateFileW(Native.VolumePath(root), Native.GENERIC_READ, Native.ShareFlags.All,
+            IntPtr.Zero, Native.OPEN_EXISTING, 0, IntPtr.Zero);
         // USN_JOURNAL_DATA: MaximumSize at 40, AllocationDelta at 48.
         byte[] data = new byte[80];
         return !volume.IsInvalid && Native.DeviceIoControl(volume, FSCTL_QUERY_USN_JOURNAL, null, 0, data, data.Length, out int n, IntPtr.Zero) && n >= 56

@@ -35,8 +35,8 @@ public static class Mop
         // Both callers give clusters: FreeSpace the volume bitmap's free runs, Shredder the
         // extents Native.Extents reported.
         var wanted = runs.Where(r => r.Offset >= 0 && r.Length > 0).ToList();
-        using var volume = Native.CreateFileW(Native.VolumePath(root), Native.Generic.Read | Native.Generic.Write,
-            Native.ShareFlags.All, IntPtr.Zero, Native.OpenFlags.OpenExisting, 0, IntPtr.Zero);
+        using var volume = Native.CreateFileW(Native.VolumePath(root), Native.GENERIC_READ | Native.GENERIC_WRITE,
+            Native.ShareFlags.All, IntPtr.Zero, Native.OPEN_EXISTING, 0, IntPtr.Zero);
         if (volume.IsInvalid) return null;
         var covered = new HashSet<long>();
         if (wanted.Count == 0) return covered;
