@@ -322,13 +322,11 @@ public sealed class Shredder
             catch { }
             _listing[dir] = listing;
 
-            // Read attributes only, shared all ways, open existing, backup semantics, no reparse.
             try
             {
                 // The name block is read while the folder still exists. Once it is removed, these
                 // ranges go to _lists for the final pass.
-                using var index = Native.CreateFileW(Native.Long(dir) + ":$I30:$INDEX_ALLOCATION", 0x80, Native.ShareFlags.All, IntPtr.Zero,
-                    Native.OPEN_EXISTING, Native.FILE_FLAG_BACKUP_SEMANTICS | Native.FILE_FLAG_OPEN_REPARSE_POINT, IntPtr.Zero);
+                using var index = Native.OpenForQuery(dir + ":$I30:$INDEX_ALLOCATION");
                 if (!index.IsInvalid && Native.Extents(index) is { } extents) _index[dir] = extents;
             }
             catch { }
